@@ -137,7 +137,7 @@ internal static class Program
             throw new InvalidDataException("Prepared update is no longer the signed current release.");
         // The version of the installed launcher assembly is checked against the current release;
         // an outdated launcher blocks game-file updates until the launcher itself is updated.
-        if (LauncherGate.RequiresLauncherUpdate(current, System.Reflection.AssemblyName.GetAssemblyName(launcher).Version!))
+        if (LauncherGate.RequiresLauncherUpdate(current, System.Reflection.AssemblyName.GetAssemblyName(launcher).Version!, false))
             throw new InvalidDataException("Update the launcher before applying game files.");
         // Applies the freshly loaded `current` manifest, whose payload was just shown equal to the
         // prepared one, with `preparedRoot` as the file source.

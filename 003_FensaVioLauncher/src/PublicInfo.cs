@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using System.Linq;
+using FensaVio.Patcher.Core;
 
 namespace FensaVio.Launcher
 {

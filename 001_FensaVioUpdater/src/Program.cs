@@ -106,7 +106,7 @@ internal static class Program
                     DateTime.UtcNow.ToString("o") + " " + ex.GetType().Name + Environment.NewLine);
             }
             catch { }
-            System.Windows.Forms.MessageBox.Show("The launcher update could not be completed. The existing launcher was preserved. See updater-error.log for details.", "BrinoLio", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+            System.Windows.Forms.MessageBox.Show("The launcher update could not be completed. The existing launcher was preserved. See updater-error.log for details.", "JalnoMex", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             return 1;
         }
     }
@@ -199,7 +199,7 @@ internal static class Program
             StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Launcher update watcher is outside the prepared staging directory.");
         WaitForLauncher(launcherPid);
-        var elevatedHelper = PathSecurity.ResolveInsideRoot(root, "BrinoLio.exe");
+        var elevatedHelper = PathSecurity.ResolveInsideRoot(root, "JalnoMexUpdater.exe");
         var commitPidPath = PathSecurity.ResolveInsideRoot(stageRoot, "commit-process-id");
         // A stale process-ID file is removed first, so only an ID written by this run's apply step
         // can be read below.
@@ -287,7 +287,7 @@ internal static class Program
         var protectedRoot = PathSecurity.ResolveInsideRoot(root,
             ".launcher-update/bootstrap/" + ReleasePointer.Fingerprint(installed));
         Directory.CreateDirectory(protectedRoot);
-        foreach (var name in new[] { "BrinoLio.exe", "FensaVio.Patcher.Core.dll" })
+        foreach (var name in new[] { "JalnoMexUpdater.exe", "FensaVio.Patcher.Core.dll" })
         {
             // `Single` throws if the receipt lists the file zero times or more than once.
             var expected = installed.LauncherFiles.Single(file => file.Path == name);
@@ -305,7 +305,7 @@ internal static class Program
         // before it changes files.
         using var process = Process.Start(new ProcessStartInfo
         {
-            FileName = Path.Combine(protectedRoot, "BrinoLio.exe"),
+            FileName = Path.Combine(protectedRoot, "JalnoMexUpdater.exe"),
             Arguments = "--elevated-launcher-commit \"" + root + "\" \"" + stageRoot + "\" " +
                         Process.GetCurrentProcess().Id,
             WorkingDirectory = protectedRoot,

@@ -35,8 +35,8 @@ namespace FensaVio.Launcher
             string install; using (var sha=SHA256.Create()) install=BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(root.ToUpperInvariant()))).Replace("-","");
             // The mutex is requested as owned; ok is false when another launcher for the same key
             // already holds it.
-            if(!ElevatedUpdateHandoff){bool ok; instance = new Mutex(true, "Local\\TalreMex-"+install, out ok);
-                if(!ok){MessageBox.Show("TalreMex is already open for this installation.", "JalnoMex"); Shutdown(); return;}
+            if(!ElevatedUpdateHandoff){bool ok; instance = new Mutex(true, "Local\\JalnoMex-"+install, out ok);
+                if(!ok){MessageBox.Show("JalnoMex is already open for this installation.", "JalnoMex"); Shutdown(); return;}
                 try { string lockDir=Path.Combine(UserDataPaths.JalnoMex,"Launcher","locks"); Directory.CreateDirectory(lockDir);
                     // FileShare.None keeps the file exclusively open until OnExit, so a second
                     // opener fails and reaches the catch.

@@ -631,7 +631,7 @@ namespace FensaVio.Launcher
                 var plan = new SelfUpdatePlan
                 {
                     LauncherProcessId = Process.GetCurrentProcess().Id, LauncherRoot = launcherRoot,
-                    RelaunchExecutable = "TalreMex.exe", RelaunchArguments = "",
+                    RelaunchExecutable = "JalnoMexLauncher.exe", RelaunchArguments = "",
                     Manifest = _manifest
                 };
                 using (var source = CreateNetworkSource(location, channel))

@@ -3,17 +3,34 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using FensaVio.Patcher.Core;
+using Xunit;
+
+// Some tests point LOCALAPPDATA, which is process-wide, at their own folder.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace JalnoMex.Tests;
 
-/// <summary>A temporary folder, removed on Dispose.</summary>
+/// <summary>
+/// A temporary folder, removed on Dispose. As local application data it stands in LOCALAPPDATA
+/// until then.
+/// </summary>
 internal sealed class TempDir : IDisposable
 {
     public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jalnomex-" + Guid.NewGuid().ToString("N"));
-    public TempDir() { Directory.CreateDirectory(Path); }
+    readonly bool localAppData;
+    readonly string previous = Environment.GetEnvironmentVariable("LOCALAPPDATA");
+    public TempDir(bool localAppData = false)
+    {
+        Directory.CreateDirectory(Path);
+        this.localAppData = localAppData;
+        if (localAppData) Environment.SetEnvironmentVariable("LOCALAPPDATA", Path);
+    }
     public string File(string relative, string text = null)
     {
         var full = System.IO.Path.Combine(Path, relative);
@@ -21,7 +38,47 @@ internal sealed class TempDir : IDisposable
         if (text != null) System.IO.File.WriteAllText(full, text);
         return full;
     }
-    public void Dispose() { try { Directory.Delete(Path, true); } catch { } }
+    public void Dispose()
+    {
+        if (localAppData) Environment.SetEnvironmentVariable("LOCALAPPDATA", previous);
+        try { Directory.Delete(Path, true); } catch { }
+    }
+}
+
+/// <summary>An HTTP server on this machine's loopback address that answers each request with a handler.</summary>
+internal sealed class Loopback : IDisposable
+{
+    readonly HttpListener listener = new HttpListener();
+    public string Url { get; }
+    public List<string> Requests { get; } = new();
+    public Loopback(Action<HttpListenerContext> handle)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Url = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+        probe.Stop();
+        listener.Prefixes.Add(Url);
+        listener.Start();
+        Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); } catch { return; }
+                lock (Requests) Requests.Add(context.Request.Url.AbsolutePath + " " + context.Request.Headers["Range"]);
+                try { handle(context); } catch { }
+                try { context.Response.Close(); } catch { }
+            }
+        });
+    }
+    public static void Send(HttpListenerContext context, int status, string body, bool chunked = false)
+    {
+        var bytes = Encoding.UTF8.GetBytes(body);
+        context.Response.StatusCode = status;
+        if (chunked) context.Response.SendChunked = true; else context.Response.ContentLength64 = bytes.Length;
+        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+    }
+    public void Dispose() { try { listener.Close(); } catch { } }
 }
 
 internal static class Fixture

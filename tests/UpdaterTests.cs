@@ -38,4 +38,71 @@ public class UpdaterTests
         Assert.Equal(1, Fixture.Run(updater, null, "--plan", outside).Code);
         Assert.Contains("InvalidDataException", File.ReadAllText(Path.Combine(Path.GetDirectoryName(updater), "updater-error.log")));
     }
+
+    static string Log(string updater) => File.ReadAllText(Path.Combine(Path.GetDirectoryName(updater), "updater-error.log"));
+
+    [Fact]
+    public void ElevatedClientUpdateRefusesThePreparedManifestAndLeavesTheGameFiles()
+    {
+        using var root = new TempDir();
+        var updater = Fixture.CopyUpdater(root.Path);
+        File.Copy(Path.Combine(Fixture.Built, "launcher.config.json"), root.File("launcher.config.json"));
+        root.File("Neuz.exe", "old neuz");
+        using var prepared = new TempDir();
+        prepared.File("Neuz.exe.ready", "neuz");
+        ManifestSerializer.WriteFile(prepared.File("signed-manifest.json"), Fixture.Manifest());
+        var before = Fixture.Snapshot(root.Path);
+
+        Assert.Equal(1, Fixture.Run(updater, null, "--elevated-client-update", prepared.Path).Code);
+        Assert.Contains("CryptographicException", Log(updater));
+        Assert.Equal(before, Fixture.Snapshot(root.Path));
+    }
+
+    [Theory]
+    [InlineData("--elevated-recover-client", ".patch")]
+    [InlineData("--elevated-recover-launcher", ".launcher-update")]
+    public void RecoveryRefusesAReceiptThatIsNotAuthenticAndKeepsTheJournal(string mode, string folder)
+    {
+        using var root = new TempDir();
+        var updater = Fixture.CopyUpdater(root.Path);
+        ManifestSerializer.WriteFile(root.File(folder + "/installed.json"), Fixture.Manifest());
+        var journal = root.File(folder + "/transaction.json");
+        SafeTransaction.WriteJournal(journal, new SafeTransactionState { State = "Committing" });
+        var before = Fixture.Snapshot(root.Path);
+
+        Assert.Equal(1, Fixture.Run(updater, null, mode).Code);
+        Assert.Contains("CryptographicException", Log(updater));
+        Assert.Equal(before, Fixture.Snapshot(root.Path));
+    }
+
+    [Fact]
+    public void ProtectedLauncherChainStepsStopAtTheirFirstGuard()
+    {
+        using var user = new TempDir();
+        var environment = new Dictionary<string, string> { ["LOCALAPPDATA"] = user.Path };
+        using var root = new TempDir();
+        Fixture.CopyUpdater(root.Path);
+        using var elsewhere = new TempDir();
+        var stage = elsewhere.File("stage/");
+        var before = Fixture.Snapshot(root.Path);
+
+        // The watcher's staging folder lies outside JalnoMex/Updater/launcher.
+        var watcher = Fixture.CopyUpdater(Path.Combine(stage, "bootstrap"));
+        Assert.Equal(1, Fixture.Run(watcher, environment, "--protected-launcher-update", root.Path, stage, "12345").Code);
+        Assert.Contains("InvalidDataException", Log(watcher));
+
+        // The apply step runs from somewhere other than the install root.
+        var apply = Fixture.CopyUpdater(elsewhere.File("copy/"));
+        Assert.Equal(1, Fixture.Run(apply, environment, "--elevated-launcher-apply", root.Path, stage).Code);
+        Assert.Contains("InvalidDataException", Log(apply));
+
+        // The commit step gets a staging folder outside JalnoMex/Updater/launcher.
+        var commit = Fixture.CopyUpdater(elsewhere.File("commit/"));
+        Assert.Equal(1, Fixture.Run(commit, environment, "--elevated-launcher-commit", root.Path, stage, "12345").Code);
+        Assert.Contains("InvalidDataException", Log(commit));
+
+        Assert.False(File.Exists(Path.Combine(stage, "commit-process-id")));
+        Assert.Equal(before, Fixture.Snapshot(root.Path));
+        Assert.False(Directory.Exists(Path.Combine(root.Path, ".launcher-update")));
+    }
 }

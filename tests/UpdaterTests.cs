@@ -5,7 +5,10 @@ using Xunit;
 
 namespace JalnoMex.Tests;
 
-/// <summary>The built updater, run under Mono in a temporary install root.</summary>
+/// <summary>
+/// The built updater, run under Mono in a temporary install root. The elevated modes check for
+/// Administrator first, which Mono grants to root, as CI runs.
+/// </summary>
 public class UpdaterTests
 {
     [Fact]

@@ -14,8 +14,6 @@ namespace JalnoMex.Tests;
 /// <summary>Planning and applying, and the steps behind the signature check called directly.</summary>
 public class ApplyTests
 {
-    static string Hash(string text) => Fixture.Sha(Encoding.UTF8.GetBytes(text));
-
     [Fact]
     public async Task PlanAndApplyRefuseAnUntrustedManifestAndLeaveTheInstall()
     {
@@ -43,12 +41,12 @@ public class ApplyTests
         PatchFileEntry Entry(long size, string sha) => new PatchFileEntry { Path = "data/a.res", Size = size, Sha256 = sha, PayloadSize = payload.Length, PayloadSha256 = Fixture.Sha(payload), Compression = "gzip" };
 
         var staged = folder.File("a.res.ready");
-        await PatchEngine.StagePayloadAsync(partial, staged, Entry(5000, Hash(content)), CancellationToken.None);
+        await PatchEngine.StagePayloadAsync(partial, staged, Entry(5000, HashUtility.Sha256Text(content)), CancellationToken.None);
         Assert.Equal(content, File.ReadAllText(staged));
 
-        var failure = await Assert.ThrowsAsync<InvalidDataException>(() => PatchEngine.StagePayloadAsync(partial, staged, Entry(4000, Hash(content)), CancellationToken.None));
+        var failure = await Assert.ThrowsAsync<InvalidDataException>(() => PatchEngine.StagePayloadAsync(partial, staged, Entry(4000, HashUtility.Sha256Text(content)), CancellationToken.None));
         Assert.Contains("exceeds signed size", failure.Message);
-        failure = await Assert.ThrowsAsync<InvalidDataException>(() => PatchEngine.StagePayloadAsync(partial, staged, Entry(5000, Hash("other")), CancellationToken.None));
+        failure = await Assert.ThrowsAsync<InvalidDataException>(() => PatchEngine.StagePayloadAsync(partial, staged, Entry(5000, HashUtility.Sha256Text("other")), CancellationToken.None));
         Assert.Contains("Staged SHA-256", failure.Message);
     }
 
@@ -60,8 +58,8 @@ public class ApplyTests
         root.File(storage + "/staging/b.ready", "new b");
         return
         [
-            new SafeChange { Target = "data/a.res", Staged = storage + "/staging/a.ready", NewHash = Hash("new a") },
-            new SafeChange { Target = "data/b.res", Staged = storage + "/staging/b.ready", NewHash = Hash("new b") },
+            new SafeChange { Target = "data/a.res", Staged = storage + "/staging/a.ready", NewHash = HashUtility.Sha256Text("new a") },
+            new SafeChange { Target = "data/b.res", Staged = storage + "/staging/b.ready", NewHash = HashUtility.Sha256Text("new b") },
             new SafeChange { Target = "data/c.res" },
         ];
     }
@@ -95,7 +93,7 @@ public class ApplyTests
 
         root.File("JalnoMexLauncher.exe", "old launcher");
         root.File(".launcher-update/payloads/l.ready", "new launcher");
-        transaction.Commit([new SafeChange { Target = "JalnoMexLauncher.exe", Staged = ".launcher-update/payloads/l.ready", NewHash = Hash("new launcher") }]);
+        transaction.Commit([new SafeChange { Target = "JalnoMexLauncher.exe", Staged = ".launcher-update/payloads/l.ready", NewHash = HashUtility.Sha256Text("new launcher") }]);
         Assert.Equal("new launcher", File.ReadAllText(root.File("JalnoMexLauncher.exe")));
     }
 
@@ -110,7 +108,7 @@ public class ApplyTests
         root.File("data/a.res", "new a");
         root.File(".patch/backup/t/0.old", "old a");
         var journal = root.File(".patch/transaction.json");
-        var change = new SafeChange { Target = "data/a.res", Backup = ".patch/backup/t/0.old", HadOriginal = true, OldHash = Hash("old a"), NewHash = Hash("new a"), Intent = true };
+        var change = new SafeChange { Target = "data/a.res", Backup = ".patch/backup/t/0.old", HadOriginal = true, OldHash = HashUtility.Sha256Text("old a"), NewHash = HashUtility.Sha256Text("new a"), Intent = true };
         SafeTransaction.WriteJournal(journal, new SafeTransactionState { State = "Committing", Changes = [change] });
         Assert.Equal("RecoveryChecked", await engine.RecoverIncompleteTransactionAsync(CancellationToken.None));
         Assert.Equal("old a", File.ReadAllText(root.File("data/a.res")));

@@ -93,8 +93,8 @@ internal static class Fixture
 
     public static PatchFileEntry Entry(string path, string content)
     {
-        var bytes = Encoding.UTF8.GetBytes(content);
-        return new PatchFileEntry { Path = path, Size = bytes.Length, Sha256 = Sha(bytes), PayloadPath = path, PayloadSize = bytes.Length, PayloadSha256 = Sha(bytes), Compression = "raw" };
+        long size = Encoding.UTF8.GetByteCount(content);
+        return new PatchFileEntry { Path = path, Size = size, Sha256 = HashUtility.Sha256Text(content), PayloadPath = path, PayloadSize = size, PayloadSha256 = HashUtility.Sha256Text(content), Compression = "raw" };
     }
 
     /// <summary>A complete Production manifest that passes Validate, signed by the throwaway key.</summary>

@@ -18,11 +18,11 @@ public class InstallerTests
         var installer = Path.Combine(Fixture.Built, "JalnoMexOfflineInstaller.exe");
         var stages = Path.Combine(data.Path, "JalnoMex", "Installer", "Offline");
 
-        Assert.Equal(0, Fixture.Run(installer, environment, "--verify-offline").Code);
+        Assert.Equal(0, Fixture.Run(installer, environment, "--verify-offline"));
         Assert.Empty(Directory.GetDirectories(stages));
 
         var log = data.File("smoke");
-        Assert.Equal(0, Fixture.Run(installer, environment, "--install-test", log).Code);
+        Assert.Equal(0, Fixture.Run(installer, environment, "--install-test", log));
         var output = File.ReadAllText(log + ".installer-smoke.log");
         Assert.Contains("--install-from", output);
         Assert.Contains("FensaVio.Patcher.Core.dll " + new FileInfo(Path.Combine(Fixture.Built, "FensaVio.Patcher.Core.dll")).Length, output);
@@ -32,7 +32,7 @@ public class InstallerTests
         var bytes = File.ReadAllBytes(installer);
         bytes[bytes.Length - 100] ^= 1;
         File.WriteAllBytes(damaged, bytes);
-        Assert.Equal(1, Fixture.Run(damaged, environment, "--verify-offline").Code);
+        Assert.Equal(1, Fixture.Run(damaged, environment, "--verify-offline"));
         Assert.Empty(Directory.GetDirectories(stages));
     }
 
@@ -42,7 +42,7 @@ public class InstallerTests
         using var data = new TempDir();
         var installer = Path.Combine(Fixture.Built, "JalnoMexInstaller.exe");
 
-        Assert.Equal(0, Fixture.Run(installer, new Dictionary<string, string> { ["LOCALAPPDATA"] = data.Path }, "--self-test").Code);
+        Assert.Equal(0, Fixture.Run(installer, new Dictionary<string, string> { ["LOCALAPPDATA"] = data.Path }, "--self-test"));
 
         var folder = Path.Combine(data.Path, "JalnoMex", "Installer", "Bootstrap", HashUtility.Sha256File(installer).Substring(0, 24));
         var assembly = Assembly.LoadFile(installer);

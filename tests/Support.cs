@@ -134,21 +134,20 @@ internal static class Fixture
     }
 
     /// <summary>
-    /// Runs a built exe under Mono with no display, so that no message box can open; returns the
-    /// exit code and what it printed.
+    /// Runs a built exe under Mono with no display, so that no message box can open; returns its
+    /// exit code. What it prints is read and dropped, so a full pipe cannot stall it.
     /// </summary>
-    public static (int Code, string Output) Run(string exe, IDictionary<string, string> environment, params string[] args)
+    public static int Run(string exe, IDictionary<string, string> environment, params string[] args)
     {
         var start = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\"")))
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         start.EnvironmentVariables.Remove("DISPLAY");
         foreach (var pair in environment ?? new Dictionary<string, string>()) start.EnvironmentVariables[pair.Key] = pair.Value;
         using var process = Process.Start(start);
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
+        process.StandardOutput.ReadToEndAsync();
+        process.StandardError.ReadToEndAsync();
         if (!process.WaitForExit(120_000)) { process.Kill(); throw new TimeoutException(exe); }
-        process.WaitForExit();
-        return (process.ExitCode, output.Result + error.Result);
+        return process.ExitCode;
     }
 
     /// <summary>Each file below a folder with its bytes' hash, to show that nothing changed.</summary>

@@ -29,16 +29,14 @@ public class UpdaterTests
         ManifestSerializer.WriteFile(planPath, plan);
         var before = Fixture.Snapshot(root.Path);
 
-        var result = Fixture.Run(updater, null, "--plan", planPath);
-
-        Assert.Equal(1, result.Code);
+        Assert.Equal(1, Fixture.Run(updater, null, "--plan", planPath));
         Assert.Contains("CryptographicException", File.ReadAllText(Path.Combine(Path.GetDirectoryName(updater), "updater-error.log")));
         Assert.Equal(before, Fixture.Snapshot(root.Path));
 
         // The same plan outside the installation storage is refused before it is looked at.
         var outside = root.File("update-plan.json");
         File.Copy(planPath, outside);
-        Assert.Equal(1, Fixture.Run(updater, null, "--plan", outside).Code);
+        Assert.Equal(1, Fixture.Run(updater, null, "--plan", outside));
         Assert.Contains("InvalidDataException", File.ReadAllText(Path.Combine(Path.GetDirectoryName(updater), "updater-error.log")));
     }
 
@@ -56,7 +54,7 @@ public class UpdaterTests
         ManifestSerializer.WriteFile(prepared.File("signed-manifest.json"), Fixture.Manifest());
         var before = Fixture.Snapshot(root.Path);
 
-        Assert.Equal(1, Fixture.Run(updater, null, "--elevated-client-update", prepared.Path).Code);
+        Assert.Equal(1, Fixture.Run(updater, null, "--elevated-client-update", prepared.Path));
         Assert.Contains("CryptographicException", Log(updater));
         Assert.Equal(before, Fixture.Snapshot(root.Path));
     }
@@ -73,7 +71,7 @@ public class UpdaterTests
         SafeTransaction.WriteJournal(journal, new SafeTransactionState { State = "Committing" });
         var before = Fixture.Snapshot(root.Path);
 
-        Assert.Equal(1, Fixture.Run(updater, null, mode).Code);
+        Assert.Equal(1, Fixture.Run(updater, null, mode));
         Assert.Contains("CryptographicException", Log(updater));
         Assert.Equal(before, Fixture.Snapshot(root.Path));
     }
@@ -91,17 +89,17 @@ public class UpdaterTests
 
         // The watcher's staging folder lies outside JalnoMex/Updater/launcher.
         var watcher = Fixture.CopyUpdater(Path.Combine(stage, "bootstrap"));
-        Assert.Equal(1, Fixture.Run(watcher, environment, "--protected-launcher-update", root.Path, stage, "12345").Code);
+        Assert.Equal(1, Fixture.Run(watcher, environment, "--protected-launcher-update", root.Path, stage, "12345"));
         Assert.Contains("InvalidDataException", Log(watcher));
 
         // The apply step runs from somewhere other than the install root.
         var apply = Fixture.CopyUpdater(elsewhere.File("copy/"));
-        Assert.Equal(1, Fixture.Run(apply, environment, "--elevated-launcher-apply", root.Path, stage).Code);
+        Assert.Equal(1, Fixture.Run(apply, environment, "--elevated-launcher-apply", root.Path, stage));
         Assert.Contains("InvalidDataException", Log(apply));
 
         // The commit step gets a staging folder outside JalnoMex/Updater/launcher.
         var commit = Fixture.CopyUpdater(elsewhere.File("commit/"));
-        Assert.Equal(1, Fixture.Run(commit, environment, "--elevated-launcher-commit", root.Path, stage, "12345").Code);
+        Assert.Equal(1, Fixture.Run(commit, environment, "--elevated-launcher-commit", root.Path, stage, "12345"));
         Assert.Contains("InvalidDataException", Log(commit));
 
         Assert.False(File.Exists(Path.Combine(stage, "commit-process-id")));

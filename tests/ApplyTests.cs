@@ -75,6 +75,13 @@ public class ApplyTests
         Assert.Equal("old c", File.ReadAllText(root.File("data/c.res")));
         Assert.False(VerifiedInstallReceipt.HasInterruptedTransaction(root.Path));
 
+        // Staged bytes that change after validation never reach the target, and the batch rolls back.
+        using (var transaction = new SafeTransaction(root.Path, ".patch"))
+            Assert.Contains("Staged hash mismatch", Assert.Throws<InvalidDataException>(() => transaction.Commit(Changes(root, ".patch"), i => root.File(".patch/staging/b.ready", "bad b"))).Message);
+        Assert.Equal("old a", File.ReadAllText(root.File("data/a.res")));
+        Assert.False(File.Exists(root.File("data/b.res")));
+        Assert.False(VerifiedInstallReceipt.HasInterruptedTransaction(root.Path));
+
         using (var transaction = new SafeTransaction(root.Path, ".patch"))
             transaction.Commit(Changes(root, ".patch"));
         Assert.Equal("new a", File.ReadAllText(root.File("data/a.res")));

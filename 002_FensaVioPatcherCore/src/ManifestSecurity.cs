@@ -47,7 +47,7 @@ namespace FensaVio.Patcher.Core
                 throw new InvalidDataException("Manifest channel does not match launcher channel.");
             // Production needs a protocol build of 1 to 31 characters that starts with an
             // uppercase letter or digit. MinimumClientVersion must equal it exactly.
-            if (manifest.Channel == "Production" && (!Regex.IsMatch(manifest.ClientProtocolBuild ?? "", "^[A-Z0-9][A-Z0-9._-]{0,30}$")
+            if (string.Equals(manifest.Channel, "Production", StringComparison.OrdinalIgnoreCase) && (!Regex.IsMatch(manifest.ClientProtocolBuild ?? "", "^[A-Z0-9][A-Z0-9._-]{0,30}$")
                 || manifest.MinimumClientVersion != manifest.ClientProtocolBuild))
                 throw new InvalidDataException("Production compatible client build must be explicit and consistent.");
             Version parsedLauncher;
@@ -86,7 +86,7 @@ namespace FensaVio.Patcher.Core
             if (manifest.InitialFiles.Count > 3 || manifest.InitialFiles.Any(f => !new[] { "jalnomexupdater.exe", "config.ini", "neuz.ini" }.Contains(PathSecurity.NormalizeRelativePath(f.Path).ToLowerInvariant())))
                 throw new InvalidDataException("Unapproved initial-install-only file.");
             if (manifest.Maintenance == null || manifest.ServerStatus == null || manifest.PatchNotes == null) throw new InvalidDataException("Manifest status and patch notes are required.");
-            if (manifest.Channel == "Production" && !manifest.Files.Any(f => string.Equals(f.Path, "Neuz.exe", StringComparison.OrdinalIgnoreCase))) throw new InvalidDataException("Production manifest is missing the required Neuz payload.");
+            if (string.Equals(manifest.Channel, "Production", StringComparison.OrdinalIgnoreCase) && !manifest.Files.Any(f => string.Equals(f.Path, "Neuz.exe", StringComparison.OrdinalIgnoreCase))) throw new InvalidDataException("Production manifest is missing the required Neuz payload.");
             // LauncherFiles is capped far lower (4) than the file and delete lists (100000 each).
             if (manifest.Files.Count > 100000 || manifest.LauncherFiles.Count > 4 || manifest.Delete.Count > 100000)
                 throw new InvalidDataException("Manifest entry limit exceeded.");

@@ -217,6 +217,9 @@ namespace FensaVio.Patcher.Core
                     else
                     {
                         string staged = PathSecurity.ResolveInsideRoot(root, c.Staged);
+                        // Checked again here, so staged bytes altered since validation never reach
+                        // the target and Recover can undo the changes already made.
+                        if (!HashUtility.EqualsHash(HashUtility.Sha256File(staged), c.NewHash)) throw new InvalidDataException("Staged hash mismatch.");
                         // File.Replace moves the staged file over the target and keeps the
                         // previous target as the backup in one call.
                         if (c.HadOriginal) File.Replace(staged, target, backup, true);

@@ -75,9 +75,9 @@ public class ApplyTests
         Assert.Equal("old c", File.ReadAllText(root.File("data/c.res")));
         Assert.False(VerifiedInstallReceipt.HasInterruptedTransaction(root.Path));
 
-        // Staged bytes that change after validation never reach the target, and the batch rolls back.
+        // Staged bytes that change after validation are undone with the rest of the batch.
         using (var transaction = new SafeTransaction(root.Path, ".patch"))
-            Assert.Contains("Staged hash mismatch", Assert.Throws<InvalidDataException>(() => transaction.Commit(Changes(root, ".patch"), i => root.File(".patch/staging/b.ready", "bad b"))).Message);
+            Assert.Contains("Applied hash mismatch", Assert.Throws<InvalidDataException>(() => transaction.Commit(Changes(root, ".patch"), i => root.File(".patch/staging/b.ready", "bad b"))).Message);
         Assert.Equal("old a", File.ReadAllText(root.File("data/a.res")));
         Assert.False(File.Exists(root.File("data/b.res")));
         Assert.False(VerifiedInstallReceipt.HasInterruptedTransaction(root.Path));

@@ -217,15 +217,19 @@ namespace FensaVio.Patcher.Core
                     else
                     {
                         string staged = PathSecurity.ResolveInsideRoot(root, c.Staged);
-                        // Checked again here, so staged bytes altered since validation never reach
-                        // the target and Recover can undo the changes already made.
-                        if (!HashUtility.EqualsHash(HashUtility.Sha256File(staged), c.NewHash)) throw new InvalidDataException("Staged hash mismatch.");
                         // File.Replace moves the staged file over the target and keeps the
                         // previous target as the backup in one call.
                         if (c.HadOriginal) File.Replace(staged, target, backup, true);
                         else File.Move(staged, target);
-                        if (!HashUtility.EqualsHash(HashUtility.Sha256File(target), c.NewHash))
+                        string applied = HashUtility.Sha256File(target);
+                        if (!HashUtility.EqualsHash(applied, c.NewHash))
+                        {
+                            // Staged bytes altered since validation: the journal records what this
+                            // change put in place, so Recover undoes it instead of pausing.
+                            c.NewHash = applied;
+                            WriteJournal(journal, state);
                             throw new InvalidDataException("Applied hash mismatch.");
+                        }
                     }
                     if (afterReplace != null) afterReplace(index++);
                 }

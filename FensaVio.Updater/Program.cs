@@ -121,7 +121,7 @@ internal static class Program
         var root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         var launcher = PathSecurity.ResolveInsideRoot(root, "JalnoMexLauncher.exe");
         var configuration = LauncherConfiguration.Load(PathSecurity.ResolveInsideRoot(root, "launcher.config.json"));
-        var policy = new PatchEngine(root);
+        var engine = new PatchEngine(root);
         var prepared = ManifestSerializer.ReadPatchManifestFile(PathSecurity.ResolveInsideRoot(preparedRoot, "signed-manifest.json"));
         ManifestSecurity.Authenticate(prepared);
         var current = ReleasePointer.LoadCurrentAsync(
@@ -129,7 +129,7 @@ internal static class Program
             configuration.ProductionManifestUrl,
             "Production",
             root,
-            policy,
+            engine,
             CancellationToken.None).GetAwaiter().GetResult();
         // Equal canonical signing payloads mean the prepared manifest and the freshly loaded
         // current release describe the same signed content.
@@ -141,7 +141,7 @@ internal static class Program
             throw new InvalidDataException("Update the launcher before applying game files.");
         // Applies the freshly loaded `current` manifest, whose payload was just shown equal to the
         // prepared one, with `preparedRoot` as the file source.
-        policy.ApplyAsync(current, null, CancellationToken.None, null, preparedRoot).GetAwaiter().GetResult();
+        engine.ApplyAsync(current, null, CancellationToken.None, null, preparedRoot).GetAwaiter().GetResult();
         return 0;
     }
 
@@ -325,7 +325,7 @@ internal static class Program
     private static int CommitProtectedLauncherUpdate(string root, string stageRoot, string processIdText)
     {
         RequireAdministrator();
-        if (!int.TryParse(processIdText, out var launcherPid) || launcherPid <= 0)
+        if (!int.TryParse(processIdText, out var parentPid) || parentPid <= 0)
             throw new InvalidDataException("The elevated parent process ID is invalid.");
         var approved = Path.Combine(UserDataPaths.JalnoMex, "Updater", "launcher");
         if (!IsInside(stageRoot, approved))
@@ -352,7 +352,7 @@ internal static class Program
             StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Commit helper must run from the verified protected bootstrap.");
         // Waits for the apply step, whose ID arrived as an argument.
-        WaitForLauncher(launcherPid);
+        WaitForLauncher(parentPid);
 
         var prepared = ManifestSerializer.ReadPatchManifestFile(
             PathSecurity.ResolveInsideRoot(stageRoot, "signed-manifest.json"));
@@ -378,17 +378,16 @@ internal static class Program
             !HashUtility.EqualsHash(HashUtility.Sha256File(configPath), configEntry.Sha256))
             throw new InvalidDataException("Signed launcher configuration failed verification.");
         var configuration = LauncherConfiguration.Load(configPath);
-        var policy = new PatchEngine(root);
+        var engine = new PatchEngine(root);
         var current = ReleasePointer.LoadCurrentAsync(configuration.ProductionPointerUrl,
             configuration.ProductionManifestUrl,
             "Production",
             root,
-            policy,
+            engine,
             CancellationToken.None).GetAwaiter().GetResult();
         if (ManifestSecurity.CanonicalSigningPayload(prepared) !=
             ManifestSecurity.CanonicalSigningPayload(current))
             throw new InvalidDataException("Prepared launcher update is no longer current.");
-        ReleasePointer.Fingerprint(prepared);
         // `LauncherProcessId` is 0 in this plan.
         var plan = new SelfUpdatePlan { LauncherProcessId = 0, LauncherRoot = root, RelaunchExecutable = "JalnoMexLauncher.exe", RelaunchArguments = "", Manifest = prepared };
         foreach (var file in prepared.LauncherFiles)

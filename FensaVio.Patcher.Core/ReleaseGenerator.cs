@@ -96,9 +96,9 @@ namespace FensaVio.Patcher.Core
             if (manifest.Channel != "Production") throw new InvalidDataException("Production signing channel mismatch.");
             // Signature metadata is set before validation, and the Value fields are filled only
             // after the key check passes.
-            manifest.Signature = new ManifestSignatureInfo { Algorithm = "RSA-SHA256", KeyId = "eclipse-release-20260926" };
+            manifest.Signature = new ManifestSignatureInfo { Algorithm = "RSA-SHA256", KeyId = TrustRoots.ProductionKeyId };
             manifest.ReleaseIdentitySignature = ManifestSecurity.RequiresSignedReleaseIdentity(manifest.ReleaseVersion)
-                ? new ManifestSignatureInfo { Algorithm = "RSA-SHA256", KeyId = "eclipse-release-20260926" }
+                ? new ManifestSignatureInfo { Algorithm = "RSA-SHA256", KeyId = TrustRoots.ProductionKeyId }
                 : null;
             ManifestSecurity.Validate(manifest, "Production", true);
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
@@ -106,10 +106,9 @@ namespace FensaVio.Patcher.Core
                 // PersistKeyInCsp false keeps the imported key from being stored in a key
                 // container.
                 rsa.PersistKeyInCsp = false; rsa.FromXmlString(ReadPrivateKey(path));
-                const string productionPublic = "<RSAKeyValue><Modulus>svvdfEoHSl0EibNp7xcvlgR56sTU+ZRexqNZGRKoFzerOJceD40wForwn+0+Pt7tnt5I3YCGoRD9tJB/JTUNMmStD+m7lsJWnED7ajpBkcLfgtIdj9a2lfJ8MAPht+e2AnPImZNqjzxvejdIgnD8JBGdNf7M+R7ljBvzpIqOtFkcbS0dLhM4PUxVtU4wwt7GUD1gcbt2j2sCi6qUZmdaQp+kSoydgMGZHGqjtbs8Q8ShZ1oI/DoBCgO+pzLbdHB8YJwHQRH69fKbxCaRuRk/DerMj69HrYkVXBmtPGUyR1fJJ/l4UZTvxbGJ1FxGWrhGwQkvEX1J9pcyhYY24cl4KVhUOmWNK3zSVMIf+NIgW1Z2EpW89K1N4q2jMWylN2aqihc8Maxxl3gJ6rFtASx2ad04Wa0e8g3WvhHq0XNHM6en9M/Vo3YEP1ITsxlZ9c/zVHdmvIoXE4jxnsUfDlt7lFrHZuJnBcWLddi62H2OMxiCrov2M6Kyo8YCINnLNg/F</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
                 // Refuses keys under 3072 bits or whose public XML differs from the embedded
                 // production key, so no signature is made with a wrong key.
-                if (rsa.KeySize < 3072 || rsa.ToXmlString(false) != productionPublic) throw new CryptographicException("Release key mismatch.");
+                if (rsa.KeySize < 3072 || rsa.ToXmlString(false) != TrustRoots.ProductionPublicKey) throw new CryptographicException("Release key mismatch.");
                 // SignData on RSACryptoServiceProvider produces a PKCS#1 v1.5 signature over the
                 // SHA-256 hash of the UTF-8 canonical payload.
                 manifest.Signature.Value = Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(ManifestSecurity.CanonicalSigningPayload(manifest)), CryptoConfig.MapNameToOID("SHA256")));

@@ -50,10 +50,10 @@ namespace FensaVio.Patcher.Core
             if (string.Equals(manifest.Channel, "Production", StringComparison.OrdinalIgnoreCase) && (!Regex.IsMatch(manifest.ClientProtocolBuild ?? "", "^[A-Z0-9][A-Z0-9._-]{0,30}$")
                 || manifest.MinimumClientVersion != manifest.ClientProtocolBuild))
                 throw new InvalidDataException("Production compatible client build must be explicit and consistent.");
-            Version parsedLauncher;
+            Version parsedVersion;
             // One variable receives all three parses; only success matters. All three version
             // strings must be valid System.Version text.
-            if (!Version.TryParse(manifest.ReleaseVersion, out parsedLauncher) || !Version.TryParse(manifest.MinimumLauncherVersion, out parsedLauncher) || !Version.TryParse(manifest.LatestLauncherVersion, out parsedLauncher))
+            if (!Version.TryParse(manifest.ReleaseVersion, out parsedVersion) || !Version.TryParse(manifest.MinimumLauncherVersion, out parsedVersion) || !Version.TryParse(manifest.LatestLauncherVersion, out parsedVersion))
                 throw new InvalidDataException("Manifest version fields are invalid.");
             // Manifests at 0.9.8 or later must carry a patterned release ID and an RSA-SHA256
             // identity signature under the main signature's key ID. Older manifests must carry

@@ -77,12 +77,11 @@ public sealed class PatchEngine
     }
     public PatchPlan? TryFastCurrentPlan(PatchManifest manifest)
     {
-    
         // Returns null whenever the receipt cannot be used, and the caller must then run a full
         // PlanAsync. On success it reports every file valid without hashing any of them.
         if (!VerifiedInstallReceipt.TryUse(root, manifest))
             return null;
-            return new PatchPlan { ValidFiles = manifest.Files.Count, VerifiedPayload = ManifestSecurity.CanonicalSigningPayload(manifest) };
+        return new PatchPlan { ValidFiles = manifest.Files.Count, VerifiedPayload = ManifestSecurity.CanonicalSigningPayload(manifest) };
     }
     public void RememberFullVerification(PatchManifest manifest, PatchPlan fullScan)
     {

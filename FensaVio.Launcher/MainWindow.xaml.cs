@@ -554,9 +554,8 @@ namespace FensaVio.Launcher
             // The helper receives the signed manifest with the staged files, so it can
             // authenticate what it commits.
             ManifestSerializer.WriteFile(Path.Combine(preparedRoot, "signed-manifest.json"), _manifest);
-            string elevatorPath = PathSecurity.ResolveInsideRoot(_settings.GameDirectory, "JalnoMexUpdater.exe");
             ProcessStartInfo start = new ProcessStartInfo();
-            start.FileName = elevatorPath;
+            start.FileName = PathSecurity.ResolveInsideRoot(_settings.GameDirectory, "JalnoMexUpdater.exe");
             // The staging path is quoted because the per-user folder may contain spaces.
             start.Arguments = "--elevated-client-update \"" + preparedRoot + "\"";
             start.WorkingDirectory = _settings.GameDirectory;
@@ -862,7 +861,7 @@ namespace FensaVio.Launcher
             if (window.ShowDialog() == true)
             {
                 _settings = window.Settings;
-                var ignored = RefreshAsync();
+                _ = RefreshAsync();
             }
         }
 
